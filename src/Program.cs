@@ -26,6 +26,12 @@ class Program
 {
     static void Main(string[] args)
     {
+        // Pkcs11Interop imports dlopen from "libdl", but glibc 2.34 and later ship only
+        // libdl.so.2, so on Linux that name is mapped before any driver library is loaded.
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+            NativeLibrary.SetDllImportResolver(typeof(Pkcs11InteropFactories).Assembly, (name, assembly, searchPath) =>
+                name == "libdl" ? NativeLibrary.Load("libdl.so.2", assembly, searchPath) : IntPtr.Zero);
+
         var builder = WebApplication.CreateSlimBuilder(args);
 
         // Only the three listed origins get CORS headers, and the policy applies only because
