@@ -320,9 +320,9 @@ class Program
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
                 string appleScript = $"display notification \"{bodyText}\" with title \"{title}\"";
-                // The script goes as one -e argument inside single quotes, with title and body in
-                // double quotes.
-                System.Diagnostics.Process.Start("osascript", "-e '" + appleScript + "'");
+                // The script goes as one argument after -e, with title and body in double quotes;
+                // no shell runs, so the argument list keeps it whole.
+                System.Diagnostics.Process.Start("osascript", new[] { "-e", appleScript });
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
