@@ -183,7 +183,9 @@ class Program
 
                         var certAttr = new List<IObjectAttribute> {
                             factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
-                            factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509)
+                            factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509),
+                            // The certificate of the key pair that signed carries the key's CKA_ID.
+                            factories.ObjectAttributeFactory.Create(CKA.CKA_ID, session.GetAttributeValue(privKey, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray())
                         };
                         var certObj = session.FindAllObjects(certAttr).FirstOrDefault() ?? throw new Exception("Kart ta sertifika bulunamadı.");
                         var certData = session.GetAttributeValue(certObj, new List<CKA> { CKA.CKA_VALUE });

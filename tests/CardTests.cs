@@ -34,7 +34,9 @@ public class CardTests(ServiceFixture service)
         const string challenge = "İmza doğrulaması: şçğüöı";
         var cards = await ListCards();
         Assert.NotEmpty(cards);
-        foreach (var card in cards)
+        // ImzaKart2 holds two key pairs and the token returns its objects in no fixed order, so
+        // each card signs several times.
+        foreach (var card in cards.SelectMany(c => Enumerable.Repeat(c, 8)))
         {
             using var response = await Sign(challenge, ServiceFixture.Driver, card.GetProperty("slotId").GetUInt64(), "1234");
             response.EnsureSuccessStatusCode();
