@@ -5,7 +5,7 @@
  * in Run. The list and sign endpoints both depend on GetSystemDriverPaths: list reports each
  * token's driver path and slot id, and sign accepts only a path that a fresh scan returns again,
  * then finds the slot by id. Each request loads its own PKCS#11 library instance and disposes it
- * before returning, so requests share no token state.
+ * before returning; the instances share one native module, so they are used one at a time.
  */
 using System.Runtime.InteropServices;
 using Microsoft.AspNetCore.Builder;
@@ -24,6 +24,10 @@ public record SignRequest(string Challenge, string DriverPath, ulong SlotId, str
 
 class Program
 {
+    // Disposing a library instance finalizes the driver module that all instances in this process
+    // share, so list and sign hold this lock while they use one.
+    static readonly object Pkcs11Lock = new object();
+
     static void Main(string[] args)
     {
         // Pkcs11Interop imports dlopen from "libdl", but glibc 2.34 and later ship only
@@ -101,6 +105,7 @@ class Program
                     {
                         // Each library is disposed right after its slots are read, so no driver
                         // stays loaded between requests.
+                        lock (Pkcs11Lock)
                         using (var library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, path, AppType.MultiThreaded))
                         {
                             // WithTokenPresent skips empty readers, so only inserted cards are
@@ -145,6 +150,7 @@ class Program
             try
             {
                 Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
+                lock (Pkcs11Lock)
                 using (IPkcs11Library library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, req.DriverPath, AppType.MultiThreaded))
                 {
                     // If the card was removed between list and sign, no slot matches the id and
