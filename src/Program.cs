@@ -320,7 +320,7 @@ class Program
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = "powershell",
-                    Arguments = "-NoProfile -ExecutionPolicy Bypass -Command \"" + psCommand + "\"",
+                    ArgumentList = { "-NoProfile", "-ExecutionPolicy", "Bypass", "-Command", psCommand },
                     CreateNoWindow = true,
                     UseShellExecute = false
                 });
