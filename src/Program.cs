@@ -11,7 +11,6 @@ using System.Runtime.InteropServices;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Net.Pkcs11Interop.HighLevelAPI;
 using Net.Pkcs11Interop.Common;
@@ -184,7 +183,7 @@ class Program
                         Console.ForegroundColor = ConsoleColor.Green;
                         // Printed before the certificate lookup, so a card without a certificate
                         // shows this line followed by the error line.
-                        Console.WriteLine($"\n[OK] Imzalama islemi basariyla tamamlandi.");
+                        Console.WriteLine("\n[OK] Imzalama islemi basariyla tamamlandi.");
                         Console.ResetColor();
 
                         var certAttr = new List<IObjectAttribute> {
